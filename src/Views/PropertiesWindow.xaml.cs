@@ -1,0 +1,38 @@
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using TextbookGUI.ViewModels;
+
+namespace TextbookGUI.Views
+{
+    public partial class PropertiesWindow : Window
+    {
+        public PropertiesViewModel ViewModel => DataContext as PropertiesViewModel;
+
+        public PropertiesWindow()
+        {
+            InitializeComponent();
+            var vm = new PropertiesViewModel();
+            // The view model closes the window through this event rather than holding a reference
+            // to it.
+            vm.RequestClose += OnRequestClose;
+            DataContext = vm;
+        }
+        private void OnRequestClose()
+        {
+            Close();
+        }
+        private void TreeView_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+
+        }
+
+        /// <summary>
+        /// Styles are refreshed on every close, whether RequestClose or the user closes the window.
+        /// </summary>
+        private void Window_Closing(object sender, CancelEventArgs e)
+        {
+            ViewModel.AktualisierStyles();
+        }
+    }
+}
