@@ -9,15 +9,12 @@ using System.Windows.Forms;
 using Lumos.GUI;
 using Lumos.GUI.Facade;
 using Lumos.GUI.GuiActions;
-using Lumos.GUI.GUIActivation;
 using Lumos.GUI.BaseWindow;
 using Lumos.GUI.Windows;
 using Lumos.GUI.Windows.ProjectExplorer;
-using LumosControls;
 using LumosLIB.Kernel.Log;
 using LumosLIB.Tools.I18n;
 using static Lumos.GUI.Windows.ProjectExplorer.AbstractExplorerItem;
-using MessageBox = LumosControls.MessageBox;
 using TextbookGUI.ViewModels;
 
 namespace TextbookGUI.ProjectExplorer

@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using ColorPicker;
-using ColorPicker.Models;
 
 namespace TextbookGUI.Views
 {
@@ -13,6 +11,7 @@ namespace TextbookGUI.Views
 
         public ColorPickerWindow()
         {
+            InitializeComponent();
         }
 
         /// <summary>

@@ -29,6 +29,45 @@ namespace TextbookGUI.Views
         public MainControl()
         {
             InitializeComponent();
+            DataContextChanged += MainControl_DataContextChanged;
+        }
+
+        /// <summary>
+        /// The script follows the view model's SelectedItemToScroll, which SetGo, SetGoBack and
+        /// the page inputs set.
+        /// </summary>
+        private void MainControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if (e.OldValue is MainViewModel oldViewModel) oldViewModel.PropertyChanged -= ViewModel_PropertyChanged;
+            if (e.NewValue is MainViewModel newViewModel) newViewModel.PropertyChanged += ViewModel_PropertyChanged;
+        }
+
+        private void ViewModel_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(MainViewModel.SelectedItemToScroll) && ViewModel.SelectedItemToScroll is LineFormat line)
+                Dispatcher.BeginInvoke(new Action(() => LineListBox.ScrollIntoView(line)));
+        }
+
+        private void LineListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            foreach (LineFormat line in e.RemovedItems) ViewModel.SelectedLines.Remove(line);
+            foreach (LineFormat line in e.AddedItems) ViewModel.SelectedLines.Add(line);
+        }
+
+        /// <summary>
+        /// The list scrolls by items, so its offset is the first visible line and its viewport the
+        /// number of lines shown. The scrolling of a line's own TextBox is not the list's.
+        /// </summary>
+        private void LineListBox_ScrollChanged(object sender, ScrollChangedEventArgs e)
+        {
+            if (e.OriginalSource is not ScrollViewer scrollViewer || scrollViewer.TemplatedParent != LineListBox) return;
+            ViewModel.FirstVisibleLineIndex = (int)e.VerticalOffset;
+            ViewModel.LastVisibleLineIndex = (int)(e.VerticalOffset + e.ViewportHeight) - 1;
+        }
+
+        private void FavoriteName_LostFocus(object sender, RoutedEventArgs e)
+        {
+            ViewModel.EndEditFavoriteCommand.Execute(((FrameworkElement)sender).DataContext);
         }
 
         private void LineListBox_DragOver(object sender, DragEventArgs e)
