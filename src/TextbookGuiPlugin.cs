@@ -129,6 +129,7 @@ namespace TextbookGUI
 						existing = new TextBookPanel(ViewModel);
 						WindowManager.getInstance().AddWindow(existing);
 					}
+					_textBookPanel = existing;
 				});
 			}
             
@@ -155,6 +156,7 @@ namespace TextbookGUI
             Log.Info("Shutdown TextbookGuiPlugin");
 
             // UI aufräumen
+            _textBookPanel ??= WindowManager.getInstance().GuiWindows.OfType<TextBookPanel>().FirstOrDefault();
             if (_textBookPanel is not null)
             {
                 _textBookPanel.Close();
@@ -370,6 +372,8 @@ namespace TextbookGUI
         /// </summary>
         private void OnRequestCloseTextbookPanel()
 		{
+			// A panel that a node opened after the last close is found in the window manager.
+			_textBookPanel ??= WindowManager.getInstance().GuiWindows.OfType<TextBookPanel>().FirstOrDefault();
 			if (_textBookPanel is not null)
 			{
                 // dock manager requested remove since it's deleted
@@ -416,6 +420,7 @@ namespace TextbookGUI
 							existing = new TextBookPanel(ViewModel);
 							WindowManager.getInstance().AddWindow(existing);
 						}
+						_textBookPanel = existing;
 					});
 				}
 
@@ -489,6 +494,7 @@ namespace TextbookGUI
                         existing = new TextBookPanel(ViewModel);
                         WindowManager.getInstance().AddWindow(existing);
                     }
+                    _textBookPanel = existing;
                 });
 
 

@@ -21,6 +21,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -282,6 +283,7 @@ namespace TextbookGUI.ViewModels
                 {
                     _filterTextCues = value;
                     OnPropertyChanged(nameof(FilterTextCues));
+                    CollectionViewSource.GetDefaultView(Showlist).Refresh();
                 }
             }
         }
@@ -295,8 +297,17 @@ namespace TextbookGUI.ViewModels
                 {
                     _filterTextFavorites = value;
                     OnPropertyChanged(nameof(FilterTextFavorites));
+                    CollectionViewSource.GetDefaultView(Favorites).Refresh();
                 }
             }
+        }
+
+        /// <summary>
+        /// True when the filter is empty or the text contains it, ignoring case.
+        /// </summary>
+        private static bool MatchesFilter(string text, string filter)
+        {
+            return string.IsNullOrEmpty(filter) || (text?.IndexOf(filter, StringComparison.OrdinalIgnoreCase) ?? -1) >= 0;
         }
 
         // Toggle selection for EditWindow
@@ -1893,7 +1904,7 @@ namespace TextbookGUI.ViewModels
                 }
                 if (Lines == null || Lines.Count == 0)
                 {
-                    Lines.Insert(0, new LineFormat() { Text = "", StyleIndex=0, Aligment = PresetSettings[1].Aligment, BackgroundColor = PresetSettings[1].BackgroundColor, ForegroundColor = PresetSettings[1].ForegroundColor, FontSize = PresetSettings[1].FontSize, IsBold = PresetSettings[1].IsBold, FontFamily=PresetSettings[1].FontFamily});
+                    Lines.Insert(0, new LineFormat() { Text = "", StyleIndex=1, Aligment = PresetSettings[1].Aligment, BackgroundColor = PresetSettings[1].BackgroundColor, ForegroundColor = PresetSettings[1].ForegroundColor, FontSize = PresetSettings[1].FontSize, IsBold = PresetSettings[1].IsBold, FontFamily=PresetSettings[1].FontFamily});
                 }
                 AktualisiereLineNumbers();
             }
@@ -1914,7 +1925,7 @@ namespace TextbookGUI.ViewModels
             lastIndex--;
             foreach (var selectedLine in LinesCopy)
             {
-                Lines.Insert(++lastIndex, selectedLine);
+                Lines.Insert(++lastIndex, selectedLine.Clone());
             }
             AktualisiereLineNumbers();
         }
@@ -2182,6 +2193,20 @@ namespace TextbookGUI.ViewModels
         }
 
         /// <summary>
+        /// Steps a linked line to its next option: Go_GoTo, Stop, GoNext, and round again. A
+        /// cuelist line never stores GoNext, and a pause line keeps its option.
+        /// </summary>
+        private void ToggleCueOption(object parameter)
+        {
+            if (parameter is not LineFormat line || line.CueType == "Pause") return;
+
+            var next = (Models.Lineoption)(((int)line.CueOption + 1) % 3);
+            if (line.CueType == "CueList" && next == Models.Lineoption.GoNext)
+                next = Models.Lineoption.Go_GoTo;
+            line.CueOption = next;
+        }
+
+        /// <summary>
         /// Fires the item directly; ActiveLine and the red dot are not moved.
         /// </summary>
         private async void PlayCuePreview(object parameter)
@@ -2292,6 +2317,13 @@ namespace TextbookGUI.ViewModels
             });
             ShowlistDoubleClickCommand = new RelayCommand(param =>
             OnShowlistDoubleClick(param as CuesFormat));
+            ToggleCueOptionCommand = new RelayCommand(ToggleCueOption);
+            TestCommand = new RelayCommand(_ => RunTestmode(true));
+
+            // The lists show only the entries that match their filter box.
+            CollectionViewSource.GetDefaultView(Showlist).Filter = item => MatchesFilter(((CuesFormat)item).Name, FilterTextCues);
+            CollectionViewSource.GetDefaultView(Favorites).Filter = item =>
+                MatchesFilter(((CuesFormat)item).Name, FilterTextFavorites) || MatchesFilter(((CuesFormat)item).DisplayName, FilterTextFavorites);
 
 
             // Initial Cue and Favorites Filling (Have to stay here to get start List of SceneLists)
@@ -2774,6 +2806,7 @@ namespace TextbookGUI.ViewModels
         public ICommand LineListDoubleClickCommand { get; }
         public ICommand CloseTextbookPanelCommand { get; }
         public ICommand ToggleCueOptionCommand { get; }    
+        public ICommand TestCommand { get; }
         public ICommand PlayCuePreviewCommand { get;}
         public ICommand StopCuePreviewCommand { get; }
 
