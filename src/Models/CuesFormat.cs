@@ -1,5 +1,3 @@
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Windows.Media;
 
 namespace TextbookGUI.Models
@@ -7,7 +5,7 @@ namespace TextbookGUI.Models
     /// <summary>
     /// An entry of the cue browser or the favourites: a cue list, a cue or a pause.
     /// </summary>
-    public class CuesFormat : INotifyPropertyChanged
+    public class CuesFormat : NotifyingObject
     {
         private string _displayName;
         private bool _isFavEdit;
@@ -45,20 +43,6 @@ namespace TextbookGUI.Models
                 Number = Number,
                 CueOption = CueOption
             };
-        }
-
-        public event PropertyChangedEventHandler PropertyChanged;
-
-        protected void OnPropertyChanged([CallerMemberName] string name = null)
-        {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
-        }
-
-        private void Set<T>(ref T field, T value, [CallerMemberName] string name = null)
-        {
-            if (Equals(field, value)) return;
-            field = value;
-            OnPropertyChanged(name);
         }
     }
 }

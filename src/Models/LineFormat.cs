@@ -1,5 +1,3 @@
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
 using System.Windows;
 using System.Windows.Media;
@@ -12,7 +10,7 @@ namespace TextbookGUI.Models
     /// keeps the colours as ForegroundColor and BackgroundColor and the font by name; the brushes,
     /// the red dot and the error mark are not stored.
     /// </summary>
-    public class LineFormat : INotifyPropertyChanged
+    public class LineFormat : NotifyingObject
     {
         private string _text;
         private int _lineNumber;
@@ -84,24 +82,9 @@ namespace TextbookGUI.Models
         /// </summary>
         public LineFormat Clone()
         {
-            var copy = (LineFormat)MemberwiseClone();
-            copy.PropertyChanged = null;
+            var copy = (LineFormat)CopyWithoutListeners();
             copy._redDotVisible = Visibility.Hidden;
             return copy;
-        }
-
-        public event PropertyChangedEventHandler PropertyChanged;
-
-        protected void OnPropertyChanged([CallerMemberName] string name = null)
-        {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
-        }
-
-        private void Set<T>(ref T field, T value, [CallerMemberName] string name = null)
-        {
-            if (Equals(field, value)) return;
-            field = value;
-            OnPropertyChanged(name);
         }
     }
 }

@@ -1,5 +1,3 @@
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Windows.Media;
 
 namespace TextbookGUI.Models
@@ -8,7 +6,7 @@ namespace TextbookGUI.Models
     /// A style preset. ForegroundColor is the colour shown, which the theme may change;
     /// ChoosenForegroundColor keeps the user's pick. The brushes follow the colours.
     /// </summary>
-    public class PresetSettingsFormat : INotifyPropertyChanged
+    public class PresetSettingsFormat : NotifyingObject
     {
         private string _name;
         private string _aligment;
@@ -65,20 +63,5 @@ namespace TextbookGUI.Models
         public bool IsActive { get => _isActive; set => Set(ref _isActive, value); }
 
         public override string ToString() => Name;
-
-        public event PropertyChangedEventHandler PropertyChanged;
-
-        protected void OnPropertyChanged([CallerMemberName] string name = null)
-        {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
-        }
-
-        private bool Set<T>(ref T field, T value, [CallerMemberName] string name = null)
-        {
-            if (Equals(field, value)) return false;
-            field = value;
-            OnPropertyChanged(name);
-            return true;
-        }
     }
 }

@@ -1,12 +1,9 @@
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
-
 namespace TextbookGUI.Models
 {
     /// <summary>
     /// A textbook of the project: its ID, which names its resource, and its name.
     /// </summary>
-    public class Textbooks : INotifyPropertyChanged
+    public class Textbooks : NotifyingObject
     {
         private string _bookName;
 
@@ -15,19 +12,7 @@ namespace TextbookGUI.Models
         public string BookName
         {
             get => _bookName;
-            set
-            {
-                if (_bookName == value) return;
-                _bookName = value;
-                OnPropertyChanged();
-            }
-        }
-
-        public event PropertyChangedEventHandler PropertyChanged;
-
-        protected void OnPropertyChanged([CallerMemberName] string name = null)
-        {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+            set => Set(ref _bookName, value);
         }
     }
 }
