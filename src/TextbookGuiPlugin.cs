@@ -169,6 +169,8 @@ namespace TextbookGUI
                 ViewModel.RequestClosePanel -= OnRequestCloseTextbookPanel;
                 // ViewModel is static. The input handlers use ?. so button presses after shutdown
                 // do nothing.
+                // Dispose unhooks it from the host's theme and cue list events.
+                ViewModel.Dispose();
                 ViewModel = null; 
             }          
 

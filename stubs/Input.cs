@@ -12,13 +12,9 @@ namespace org.dmxc.lumos.Kernel.Input.v2
         protected AbstractInputSink(string id, string name, ParameterCategory category)
         {
             ID = id;
-            Name = name;
-            Category = category;
         }
 
         public string ID { get; }
-        public string Name { get; }
-        public ParameterCategory Category { get; }
 
         public abstract EWellKnownInputType AutoGraphIOType { get; }
         public abstract object Min { get; }

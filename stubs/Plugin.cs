@@ -31,12 +31,7 @@ namespace Lumos.GUI.Plugin
     {
         protected GuiPluginBase(string id, string name)
         {
-            ID = id;
-            Name = name;
         }
-
-        public string ID { get; }
-        public string Name { get; }
 
         /// <summary>True while the plug-in has changes that the project has not saved.</summary>
         public bool Dirty { get; set; }

@@ -22,11 +22,9 @@ namespace Lumos.GUI.GuiActions
             EActionItemDisplayType displayType, int order, string group, string parentName,
             ActionItemClick click, Func<bool> isEnabled, Func<bool> isVisible)
         {
-            Name = name;
             Click = click;
         }
 
-        public string Name { get; }
         public ActionItemClick Click { get; }
         public Func<Task<string>> DisplayNameFunction { get; set; }
     }

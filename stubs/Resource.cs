@@ -18,11 +18,9 @@ namespace org.dmxc.lumos.Kernel.Resource
         public LumosResourceMetadata(string name, EResourceContentType contentType)
         {
             Name = name;
-            ContentType = contentType;
         }
 
         public string Name { get; }
-        public EResourceContentType ContentType { get; }
     }
 
     public class LumosResource

@@ -50,8 +50,8 @@ namespace TextbookGUI.Views
 
         private void LineListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            foreach (LineFormat line in e.RemovedItems) ViewModel.SelectedLines.Remove(line);
-            foreach (LineFormat line in e.AddedItems) ViewModel.SelectedLines.Add(line);
+            foreach (var line in e.RemovedItems.OfType<LineFormat>()) ViewModel.SelectedLines.Remove(line);
+            foreach (var line in e.AddedItems.OfType<LineFormat>()) ViewModel.SelectedLines.Add(line);
         }
 
         /// <summary>
