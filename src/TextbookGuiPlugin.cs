@@ -82,6 +82,8 @@ namespace TextbookGUI
                 ViewModel = new MainViewModel();
                 ViewModel.PropertyChanged += ViewModel_PropertyChanged;
 				ViewModel.RequestClosePanel += OnRequestCloseTextbookPanel;
+                // The view model starts dirty, before this handler could see it.
+                Dirty = ViewModel.Dirty;
             }
             
             // Initialise Textbook Panel 
@@ -113,6 +115,7 @@ namespace TextbookGUI
                 await ViewModel.GetCuelists();
 				await ViewModel.ApplyEditWindowOption(MainViewModel.ToggleOption.Cuelist);
 				writeSettingsToTextbook();
+				if (!string.IsNullOrEmpty(ViewModel.loadedTextbookID)) loadTextbookFromID(ViewModel.loadedTextbookID, true);
 				ViewModel.OnThemeChanged(ThemeManager.getInstance(), ThemeManager.getInstance().SelectedTheme);
 				ViewModel.registerAllSceneListEvents();
 
@@ -122,7 +125,7 @@ namespace TextbookGUI
 				{
 					var existing = WindowManager.getInstance().GuiWindows
 						.OfType<TextBookPanel>()
-						.FirstOrDefault();
+						.FirstOrDefault(p => !p.IsDisposed);
 
 					if (existing == null || existing.IsDisposed)
 					{
@@ -156,7 +159,8 @@ namespace TextbookGUI
             Log.Info("Shutdown TextbookGuiPlugin");
 
             // UI aufräumen
-            _textBookPanel ??= WindowManager.getInstance().GuiWindows.OfType<TextBookPanel>().FirstOrDefault();
+            // A panel closed by its window's X stays listed, disposed; the live one is closed.
+            _textBookPanel = WindowManager.getInstance().GuiWindows.OfType<TextBookPanel>().FirstOrDefault(p => !p.IsDisposed);
             if (_textBookPanel is not null)
             {
                 _textBookPanel.Close();
@@ -374,8 +378,9 @@ namespace TextbookGUI
         /// </summary>
         private void OnRequestCloseTextbookPanel()
 		{
-			// A panel that a node opened after the last close is found in the window manager.
-			_textBookPanel ??= WindowManager.getInstance().GuiWindows.OfType<TextBookPanel>().FirstOrDefault();
+			// The live panel is found in the window manager: a node may have opened it after the
+			// last close, and one closed by its window's X stays listed, disposed.
+			_textBookPanel = WindowManager.getInstance().GuiWindows.OfType<TextBookPanel>().FirstOrDefault(p => !p.IsDisposed);
 			if (_textBookPanel is not null)
 			{
                 // dock manager requested remove since it's deleted
@@ -415,7 +420,7 @@ namespace TextbookGUI
 					{
 						var existing = WindowManager.getInstance().GuiWindows
 							.OfType<TextBookPanel>()
-							.FirstOrDefault();
+							.FirstOrDefault(p => !p.IsDisposed);
 
 						if (existing == null || existing.IsDisposed)
 						{
@@ -448,12 +453,6 @@ namespace TextbookGUI
             }
 
             Log.Info("ConnectionClosing TextbookGuiPlugin");
-
-            // When running, the ID was cleared above, so this writes only the settings again.
-            saveSettingsfromTextbook();
-            if (ViewModel.loadedTextbookID != null) saveTextbook(ViewModel.loadedTextbookID);
-
-
         }
 
         public override async void loadProject(LumosGUIIOContext context)
@@ -489,7 +488,7 @@ namespace TextbookGUI
                 {
                     var existing = WindowManager.getInstance().GuiWindows
                         .OfType<TextBookPanel>()
-                        .FirstOrDefault();
+                        .FirstOrDefault(p => !p.IsDisposed);
 
                     if (existing == null || existing.IsDisposed)
                     {
@@ -526,16 +525,16 @@ namespace TextbookGUI
 		{
 			if (pluginrunning)
 			{
-				// Scene list events are removed before the base close, and the book is saved
-				// before its ID is cleared.
+				// The settings and the book are saved before the script and favourites are
+				// cleared, and scene list events are removed before the base close.
+				saveSettingsfromTextbook();
+				if (ViewModel.loadedTextbookID != null) saveTextbook(ViewModel.loadedTextbookID);
 				ViewModel.deactivateTextbook();
 				ViewModel.deregisterAllSceneListEvents();
 
 				base.closeProject(context);
 
 				Log.Info("CloseProject TextbookGuiPlugin");
-				saveSettingsfromTextbook();
-				if (ViewModel.loadedTextbookID != null) saveTextbook(ViewModel.loadedTextbookID);
 				lastloadedtextbook = null;
 				ViewModel.loadedTextbookID = null;
 			}
@@ -598,8 +597,9 @@ namespace TextbookGUI
 							presetitem.setValue("Italic", preset.IsItalic);
 							presetitem.setValue("Fontsize", preset.FontSize);
 							// Colours are stored as their string form and parsed back with
-							// ColorConverter when loading.
-							presetitem.setValue("ForegroundColor", preset.ForegroundColor.ToString());
+							// ColorConverter when loading. Where the Dark theme shows LightGray in
+							// place of a black pick, Black is stored.
+							presetitem.setValue("ForegroundColor", (preset.ForegroundColor == Colors.LightGray && preset.ChoosenForegroundColor == Colors.Black ? Colors.Black : preset.ForegroundColor).ToString());
 							presetitem.setValue("BackgroundColor", preset.BackgroundColor.ToString());
 							presetitem.setValue("Index", preset.PresetIndex);
 							presetitem.setValue("IsNameEdit", preset.IsNameEditable);
@@ -778,12 +778,12 @@ namespace TextbookGUI
 
                 // Load Textbooks
 
+                // The book list and the branch start empty, so no book of another project stays.
+                // Each stored book is added as a node in the project explorer branch.
+                ViewModel.Booklist.Clear();
+                _textbookBranch.RemoveAllNodes();
                 if (books != null)
                 {
-                    // The book list is cleared only when the resource has a Books section. Each
-                    // book is also added as a node in the project explorer branch.
-                    ViewModel.Booklist.Clear();
-
                     foreach (ManagedTreeItem bookitem in books.Children)
                     {
                         string name = bookitem.Name;

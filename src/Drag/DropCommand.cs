@@ -11,7 +11,8 @@ namespace TextbookGUI.Drag
     /// Hands a drop of a cue entry (CuesFormat) or of several favourites (List&lt;object&gt;) on a
     /// ListBox to the command set on it, with a DropInfo. As in MainControl.LineListBox_Drop, the
     /// upper half of a row inserts before it, the lower half after it, and a drop beside every
-    /// row appends at the end. The command runs only where it can execute.
+    /// row appends at the end. The command runs only where it can execute. It runs on PreviewDrop,
+    /// before a TextBox in a row can take the drop.
     /// </summary>
     public static class DropCommand
     {
@@ -25,7 +26,7 @@ namespace TextbookGUI.Drag
         private static void OnCommandChanged(DependencyObject element, DependencyPropertyChangedEventArgs e)
         {
             if (element is ListBox listBox && e.OldValue == null)
-                listBox.Drop += ListBox_Drop;
+                listBox.PreviewDrop += ListBox_Drop;
         }
 
         private static void ListBox_Drop(object sender, DragEventArgs e)

@@ -28,14 +28,15 @@ namespace TextbookGUI.Models
         public Brush LineErrorBrush { get => _lineErrorBrush; set => Set(ref _lineErrorBrush, value); }
 
         /// <summary>
-        /// A new favourite with the same link and names.
+        /// A new favourite with the same link and names. A browser entry has no DisplayName of its
+        /// own, so the favourite shows its Name.
         /// </summary>
         public CuesFormat CopyToFavorite()
         {
             return new CuesFormat
             {
                 Name = Name,
-                DisplayName = DisplayName,
+                DisplayName = DisplayName ?? Name,
                 ListType = "favorite",
                 CueType = CueType,
                 CueListID = CueListID,

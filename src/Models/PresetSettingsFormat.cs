@@ -4,7 +4,8 @@ namespace TextbookGUI.Models
 {
     /// <summary>
     /// A style preset. ForegroundColor is the colour shown, which the theme may change;
-    /// ChoosenForegroundColor keeps the user's pick. The brushes follow the colours.
+    /// ChoosenForegroundColor keeps the user's pick, Black unless one is made. The brushes follow
+    /// the colours.
     /// </summary>
     public class PresetSettingsFormat : NotifyingObject
     {
@@ -15,7 +16,7 @@ namespace TextbookGUI.Models
         private bool _isItalic;
         private FontFamily _fontFamily;
         private Color _foregroundColor;
-        private Color _choosenForegroundColor;
+        private Color _choosenForegroundColor = Colors.Black;
         private Color _backgroundColor;
         private int _functionKey;
         private byte _presetIndex;

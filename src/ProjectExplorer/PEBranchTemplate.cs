@@ -31,6 +31,15 @@ namespace TextbookGUI.ProjectExplorer
             AddNode(new PENodeTemplate(id, name));
         }
 
+        /// <summary>
+        /// Drops every book's node, before a project's books are listed.
+        /// </summary>
+        public void RemoveAllNodes()
+        {
+            foreach (var node in Nodes.ToList())
+                RemoveNode(node);
+        }
+
         public override ReadOnlyCollection<ActionItemMetadata> MenuItems
         {
             get

@@ -93,7 +93,7 @@ namespace TextbookGUI.ProjectExplorer
             // content.
             await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
             {
-                var tbGui = Lumos.GUI.WindowManager.getInstance().GuiWindows.OfType<TextBookPanel>().FirstOrDefault();
+                var tbGui = Lumos.GUI.WindowManager.getInstance().GuiWindows.OfType<TextBookPanel>().FirstOrDefault(p => !p.IsDisposed);
                 // A disposed panel may still be listed after closing, so a fresh one is created
                 // instead of reusing it.
                 if (tbGui == null || tbGui.IsDisposed)

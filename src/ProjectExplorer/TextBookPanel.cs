@@ -32,7 +32,7 @@ namespace TextbookGUI.ProjectExplorer
             // type and icon key.
             MainFormMenu = LumosLIB.GUI.Windows.MenuType.Example;
             MenuIconKey = "masks";
-            TabText = "Textbook: ";
+            TabText = "Textbook: " + vm.CurrentBookName;
 
             mainControl = new MainControl();
            

@@ -152,7 +152,7 @@ namespace TextbookGUI.ViewModels
             if (value)
             {
                 int span = LastVisibleLineIndex - FirstVisibleLineIndex;
-                int target = FirstVisibleLineIndex - span;
+                int target = Math.Max(FirstVisibleLineIndex - span, 0);
                 if (target <= Lines.Count)
                 {
                     ScrollToItem(target);
@@ -164,7 +164,7 @@ namespace TextbookGUI.ViewModels
             if (value)
             {
                 int span = LastVisibleLineIndex - FirstVisibleLineIndex;
-                int target = LastVisibleLineIndex + span;
+                int target = Math.Min(LastVisibleLineIndex + span, Lines.Count - 1);
                 if (target <= Lines.Count)
                 {
                     ScrollToItem(target);
@@ -222,8 +222,8 @@ namespace TextbookGUI.ViewModels
         /// <summary>
         /// How many lines below the active line SetGo and SetGoBack aim the scroll. Example: first
         /// visible 10, last visible 30, OffsetOption 5 gives 20 - 5 = 15. It is 0 for an empty or
-        /// inverted view, and when the script has fewer lines than the view spans. It goes negative
-        /// when OffsetOption exceeds the visible count.
+        /// inverted view, when the script has fewer lines than the view spans, and when
+        /// OffsetOption exceeds the visible count.
         /// </summary>
         public int TargetLineIndex
         {
@@ -232,7 +232,7 @@ namespace TextbookGUI.ViewModels
                 int visibleCount = LastVisibleLineIndex - FirstVisibleLineIndex;
                 if (visibleCount <= 0) return 0;
                 if (Lines.Count >= visibleCount)
-                    return visibleCount - OffsetOption;
+                    return Math.Max(visibleCount - OffsetOption, 0);
                 return 0;
             }
         }
@@ -250,6 +250,7 @@ namespace TextbookGUI.ViewModels
             get => _isEditOption;
             set
             {
+                if (_isEditOption != value) Dirty = true;
                 _isEditOption = value;
                 OnPropertyChanged(nameof(IsEditOption));
             }
@@ -403,6 +404,7 @@ namespace TextbookGUI.ViewModels
                     {
                         Favorites.Remove(fav);
                     }
+                    Dirty = true;
                 }
             }
             else if (parameter is CuesFormat favorite)
@@ -410,6 +412,7 @@ namespace TextbookGUI.ViewModels
                 if (LumosMessageBox.ShowYesOrNoDialog("Delete favorite?", "Textbook", "Question") == true)
                 {
                     Favorites.Remove(favorite);
+                    Dirty = true;
                 }
             }
         }
@@ -420,15 +423,14 @@ namespace TextbookGUI.ViewModels
         }
         
         /// <summary>
-        /// DisplayName and ListType are set on the source cue itself before CopyToFavorite runs.
-        /// ListType "favorite" is what OnInsertFavorite tests to tell a reorder from a new entry.
+        /// Adds a copy of the browser entry; the entry itself is left as it is, so a later drag of
+        /// it still counts as a new favourite in OnInsertFavorite.
         /// </summary>
         private void AddFavorite(object parameter)
         {
             if (parameter is not CuesFormat cue) return;
-            cue.DisplayName = cue.Name;
-            cue.ListType = "favorite";
             Favorites.Add(cue.CopyToFavorite());
+            Dirty = true;
         }
         private void EditFavorite(object parameter)
         {
@@ -439,6 +441,7 @@ namespace TextbookGUI.ViewModels
         {
             if (parameter is not CuesFormat favorite) return;
             favorite.isFavEdit = false;
+            Dirty = true;
         }
 
         private CuesFormat _selectedFavorite;
@@ -873,7 +876,7 @@ namespace TextbookGUI.ViewModels
                             var cue = await CuelistManager.getInstance().GetSceneByID(testline.CueListID, testline.CueID);
                             if (cue == null)
                             {
-                                testErrors.Add("Error Favorite " + testline.Number + ", CueList not found.");
+                                testErrors.Add("Error Favorite " + testline.Number + ", Cue not found.");
                                 testline.LineErrorBrush = Brushes.Red;
                             }
                         }
@@ -1062,13 +1065,13 @@ namespace TextbookGUI.ViewModels
                 // The red dot and the scroll follow the line the chain ended on, not each line it
                 // passed.
                 AktualisiereRedDot();
-                // The active line is above the view, so aim OffsetOption lines above it. A
-                // negative target is dropped by ScrollToItem's range check.
+                // The active line is above the view, so aim OffsetOption lines above it, or at
+                // the first line when fewer are left.
                 if (ActiveLine < FirstVisibleLineIndex)
                 {
                     if(ActiveLine + OffsetOption <= Lines.Count)
                     {
-                        ScrollToItem(ActiveLine - OffsetOption);
+                        ScrollToItem(Math.Max(ActiveLine - OffsetOption, 0));
                     }
                 }
                 else
@@ -1113,7 +1116,7 @@ namespace TextbookGUI.ViewModels
                 {
                     if (ActiveLine + OffsetOption <= Lines.Count)
                     {
-                        ScrollToItem(ActiveLine - OffsetOption);
+                        ScrollToItem(Math.Max(ActiveLine - OffsetOption, 0));
                     }
                 }
                 else
@@ -1291,11 +1294,14 @@ namespace TextbookGUI.ViewModels
             dlg.Filter = "All Supported Files (*.txt;*.rtf;*.docx)|*.txt;*.rtf;*.docx|Text Files (*.txt)|*.txt|Rich Text Format (*.rtf)|*.rtf|Word Document (*.docx)|*.docx|All Files (*.*)|*.*";
             if (dlg.ShowDialog() != true) return;
 
-            // The script is cleared before the format is known. An unsupported extension or a
-            // failed import leaves it empty.
-            this.deregisterAllLinesEvents();
-            Lines.Clear();
+            // The script is cleared only for a supported format; an unsupported file leaves it as
+            // it was. A failed import leaves it empty.
             string ext = System.IO.Path.GetExtension(dlg.FileName).ToLower();
+            if (ext is ".rtf" or ".txt" or ".docx")
+            {
+                this.deregisterAllLinesEvents();
+                Lines.Clear();
+            }
 
             ExecuteImport(dlg.FileName, () =>
             {
@@ -1516,6 +1522,7 @@ namespace TextbookGUI.ViewModels
                                 {
                                     selected.ForegroundColor = docThemeStyle.ForegroundColor;
                                 }
+                                selected.ChoosenForegroundColor = selected.ForegroundColor;
 
                                 // Justification
                                 var justVal = paragraphProps?.Justification?.Val.ToString();
@@ -1623,6 +1630,7 @@ namespace TextbookGUI.ViewModels
                     PresetSettings[1].IsBold = docThemeStyle.IsBold;
                     PresetSettings[1].IsItalic = docThemeStyle.IsItalic;
                     PresetSettings[1].ForegroundColor = docThemeStyle.ForegroundColor;
+                    PresetSettings[1].ChoosenForegroundColor = docThemeStyle.ForegroundColor;
                     PresetSettings[1].Aligment = docThemeStyle.Aligment;
                     PresetSettings[1].FontFamily = docThemeStyle.FontFamily;
                 }
@@ -2479,6 +2487,7 @@ namespace TextbookGUI.ViewModels
                 Log.Info("Book Name " + existing.BookName + " changed to: " + name);
                 existing.BookName = name;
             }
+            Dirty = true;
         }
         /// <summary>
         /// Unloads the book if it is open, then saves an empty stream under its resource name in
@@ -2488,7 +2497,8 @@ namespace TextbookGUI.ViewModels
         {
             if (loadedTextbookID == bookId)
             {
-                deactivateTextbook();
+                // The favourites belong to the project, not to the book.
+                deactivateTextbook(false);
                 loadedTextbookID = null;
             }
             var resource = new LumosResourceMetadata($"TextBook_{bookId}.json",
@@ -2812,15 +2822,15 @@ namespace TextbookGUI.ViewModels
 
 
         /// <summary>
-        /// Empties the script, showlist and favourites and disables the UI. activateTextbook only
-        /// re-enables the UI; content must be loaded separately.
+        /// Empties the script, showlist and, unless kept, the project's favourites and disables the
+        /// UI. activateTextbook only re-enables the UI; content must be loaded separately.
         /// </summary>
-        public void deactivateTextbook()
+        public void deactivateTextbook(bool clearFavorites = true)
         {
             deregisterAllLinesEvents();
             Lines.Clear();
             Showlist.Clear();
-            Favorites.Clear();
+            if (clearFavorites) Favorites.Clear();
             IsUiEnabled = false;
         }
 

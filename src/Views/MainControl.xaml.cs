@@ -99,9 +99,9 @@ namespace TextbookGUI.Views
             {
                 e.Effects = DragDropEffects.None;
                 // Clear the insertion line so no stale marker stays visible while the drop is
-                // refused.
+                // refused. Other data, such as text dragged inside a line, is left to the line's
+                // TextBox.
                 DropAdornerManager.Clear(); // ← Linie verschwindet
-                e.Handled = true;
                 return;
             }
 
@@ -232,6 +232,8 @@ namespace TextbookGUI.Views
             // Line numbers are derived from positions, so they must be renumbered after every
             // reorder.
             ViewModel.AktualisiereLineNumbers();
+            // A moved line is not handed on to the TextBox under the pointer.
+            e.Handled = droppedLines != null || singleLine != null;
         }
         private void Favorites_DragEnter(object sender, DragEventArgs e)
         {

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using TextbookGUI.ViewModels;
 
 namespace TextbookGUI.Views
@@ -29,9 +30,12 @@ namespace TextbookGUI.Views
 
         /// <summary>
         /// Styles are refreshed on every close, whether RequestClose or the user closes the window.
+        /// The TextBoxes write back when they lose focus, which Enter and the window's X don't
+        /// cause, so the one still focused writes its value first.
         /// </summary>
         private void Window_Closing(object sender, CancelEventArgs e)
         {
+            (FocusManager.GetFocusedElement(this) as TextBox)?.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
             ViewModel.AktualisierStyles();
         }
     }
