@@ -182,10 +182,11 @@ namespace TextbookGUI.ViewModels
             }
         }
         /// <summary>
-        /// Index of the line that shows the red dot. It starts at -1 and is 0 after ResetTextbook.
+        /// Index of the line that shows the red dot. It starts at 0, as after ResetTextbook, so the
+        /// first Go fires the first line.
         /// AktualisiereRedDot compares it with LineNumber, so line numbers must be current.
         /// </summary>
-        public int ActiveLine = -1;
+        public int ActiveLine = 0;
 
         private int _firstVisibleLineIndex;
         public int FirstVisibleLineIndex
@@ -997,6 +998,7 @@ namespace TextbookGUI.ViewModels
         /// LineListDoubleClick sets it true, ResetTextbook sets it false.
         /// </summary>
         private bool _firstGo;
+        private bool _goRunning;
         public bool BookRunning
         {
             get => _firstGo;
@@ -1020,47 +1022,57 @@ namespace TextbookGUI.ViewModels
         }
         public async Task SetGo()
         {
-            if (Lines != null)
+            if (Lines != null && !_goRunning)
             {
-                do
+                // A second Go or Go back while this chain waits on a pause is ignored, so two
+                // chains never move ActiveLine at the same time.
+                _goRunning = true;
+                try
                 {
-                    // On the last line the break leaves the loop before the while condition reads
-                    // Lines[ActiveLine]. An empty script therefore does nothing here.
-                    if (ActiveLine < Lines.Count - 1)
+                    do
                     {
-                        ActiveLine++;
-                        if(BookRunning == false)
+                        // On the last line the break leaves the loop before the while condition reads
+                        // Lines[ActiveLine]. An empty script therefore does nothing here.
+                        if (ActiveLine < Lines.Count - 1)
                         {
-                            ActiveLine--;
-                            BookRunning = true;
-                        }
-                        // Only lines with a CueListID fire: cuelists, cues, and pauses, which
-                        // carry CueListID "Pause". Plain text lines only move the marker.
-                        if (Lines[ActiveLine].CueListID != null)
-                        {
-                            // StartElement takes a CuesFormat, so the line's link fields are
-                            // copied into a fresh one.
-                            CuesFormat Element = new CuesFormat();
+                            ActiveLine++;
+                            if(BookRunning == false)
+                            {
+                                ActiveLine--;
+                                BookRunning = true;
+                            }
+                            // Only lines with a CueListID fire: cuelists, cues, and pauses, which
+                            // carry CueListID "Pause". Plain text lines only move the marker.
+                            if (Lines[ActiveLine].CueListID != null)
+                            {
+                                // StartElement takes a CuesFormat, so the line's link fields are
+                                // copied into a fresh one.
+                                CuesFormat Element = new CuesFormat();
                             
                             
-                            Element.Name = Lines[ActiveLine].Text;
-                            Element.CueID = Lines[ActiveLine].CueID;
-                            Element.CueListID = Lines[ActiveLine].CueListID;
-                            Element.Number = Lines[ActiveLine].Number;
-                            Element.CueType = Lines[ActiveLine].CueType;
-                            Element.CueOption = Lines[ActiveLine].CueOption;
+                                Element.Name = Lines[ActiveLine].Text;
+                                Element.CueID = Lines[ActiveLine].CueID;
+                                Element.CueListID = Lines[ActiveLine].CueListID;
+                                Element.Number = Lines[ActiveLine].Number;
+                                Element.CueType = Lines[ActiveLine].CueType;
+                                Element.CueOption = Lines[ActiveLine].CueOption;
 
-                            // Awaited, so a pause line holds back the following non-wait lines for
-                            // its full duration.
-                            await StartElement(Element);
+                                // Awaited, so a pause line holds back the following non-wait lines for
+                                // its full duration.
+                                await StartElement(Element);
+                            }
                         }
-                    }
-                    else
-                    {
-                        break;
-                    }
+                        else
+                        {
+                            break;
+                        }
 
-                } while (Lines[ActiveLine].CheckIsWait == false);
+                    } while (Lines[ActiveLine].CheckIsWait == false);
+                }
+                finally
+                {
+                    _goRunning = false;
+                }
 
                 // The red dot and the scroll follow the line the chain ended on, not each line it
                 // passed.
@@ -1089,27 +1101,35 @@ namespace TextbookGUI.ViewModels
         }
         public async Task SetGoBack()
         {
-            if (Lines != null)
+            if (Lines != null && Lines.Count > 0 && !_goRunning)
             {
-                do
+                _goRunning = true;
+                try
                 {
-                    if (ActiveLine > 0)
-                        ActiveLine--;
-
-                    if (Lines[ActiveLine].CueListID != null)
+                    do
                     {
-                        CuesFormat Element = new CuesFormat();
+                        if (ActiveLine > 0)
+                            ActiveLine--;
 
-                        Element.Name = Lines[ActiveLine].Text;
-                        Element.CueID = Lines[ActiveLine].CueID;
-                        Element.CueListID = Lines[ActiveLine].CueListID;
-                        Element.Number = Lines[ActiveLine].Number;
-                        Element.CueType = Lines[ActiveLine].CueType;
-                        Element.CueOption = Lines[ActiveLine].CueOption;
+                        if (Lines[ActiveLine].CueListID != null)
+                        {
+                            CuesFormat Element = new CuesFormat();
 
-                        await StartElement(Element);
-                    }
-                } while (Lines[ActiveLine].CheckIsWait == false && ActiveLine > 0);
+                            Element.Name = Lines[ActiveLine].Text;
+                            Element.CueID = Lines[ActiveLine].CueID;
+                            Element.CueListID = Lines[ActiveLine].CueListID;
+                            Element.Number = Lines[ActiveLine].Number;
+                            Element.CueType = Lines[ActiveLine].CueType;
+                            Element.CueOption = Lines[ActiveLine].CueOption;
+
+                            await StartElement(Element);
+                        }
+                    } while (Lines[ActiveLine].CheckIsWait == false && ActiveLine > 0);
+                }
+                finally
+                {
+                    _goRunning = false;
+                }
 
                 AktualisiereRedDot();
                 if (ActiveLine < FirstVisibleLineIndex)
@@ -1200,8 +1220,8 @@ namespace TextbookGUI.ViewModels
 
         /// <summary>
         /// Replaces the script with lines from JSON written by ExportFormattedJson. A null result
-        /// keeps the current lines but still restyles and rewinds. Parse errors are only logged, so
-        /// the retry dialog in ImportFile never sees them.
+        /// keeps the current lines but still restyles and rewinds. Parse errors are logged and shown,
+        /// but not thrown, so the retry dialog in ImportFile never sees them.
         /// </summary>
         public void LoadFromFormattedJson(string json)
         {
@@ -1228,6 +1248,7 @@ namespace TextbookGUI.ViewModels
             catch (Exception ex)
             {
                 Log.Error($"Failed to load formatted file: " + ex.Message);
+                LumosMessageBox.ShowError("Failed to load formatted file:\n" + ex.Message, "Textbook");
             }
         }
 
@@ -1374,7 +1395,7 @@ namespace TextbookGUI.ViewModels
         private void ImportRtf(string file)
         {
             var rtf = new RichTextBox();
-            using (var stream = new FileStream(file, FileMode.Open))
+            using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read))
             {
                 var range = new TextRange(rtf.Document.ContentStart, rtf.Document.ContentEnd);
                 range.Load(stream, DataFormats.Rtf);
@@ -1922,14 +1943,15 @@ namespace TextbookGUI.ViewModels
         /// The copied block goes in where the last selected line stands and pushes it down.
         /// Example: last selected at 4 with three lines copied puts them at 4, 5 and 6, and the
         /// selected line moves to 7. "Last" means last in selection order, not necessarily the
-        /// lowest line.
+        /// lowest line. With no selected line left in the script, as after a cut, nothing is pasted.
         /// </summary>
         public void PasteSelectedLines()
         {
-            if (!LinesCopy.Any())
+            var lastSelected = SelectedLines.LastOrDefault(Lines.Contains);
+            if (!LinesCopy.Any() || lastSelected == null)
                 return;
 
-            int lastIndex = Lines.IndexOf(SelectedLines.Last());
+            int lastIndex = Lines.IndexOf(lastSelected);
             lastIndex--;
             foreach (var selectedLine in LinesCopy)
             {
@@ -2723,6 +2745,7 @@ namespace TextbookGUI.ViewModels
             list.SceneAdded -= Scenelist_SceneAdded;
             list.SceneRemoved -= Scenelist_SceneRemoved;
             list.NameChanged -= Scenelist_NameChanged;
+            list.SceneReplaced -= Scenelist_SceneReplaced;
             List<ISceneFacade> cues = list.Scenes.ToList();
             foreach (var cuelist in cues)
             {
