@@ -70,10 +70,10 @@ namespace TextbookGUI.ProjectExplorer
                
                 // Waiting on an empty ApplicationIdle item, then an empty Render item, lets queued
                 // restyling and rendering run before the theme name is published.
-                mainControl.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, (Delegate)new Action(() =>
+                mainControl.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new Action(() =>
                 {
                 })).Wait();
-                mainControl.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, (Delegate)new Action(() =>
+                mainControl.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, new Action(() =>
                 {
                 })).Wait();
 

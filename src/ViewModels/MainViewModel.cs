@@ -1788,7 +1788,7 @@ namespace TextbookGUI.ViewModels
                         bgBrush.ToString() == new SolidColorBrush(docThemeStyle.BackgroundColor).ToString() &&
                         aligment == docThemeStyle.Aligment && style == 99)
                     {
-                        style = (byte)1;
+                        style = 1;
                     }
 
                     foreach (var line in paraLines)

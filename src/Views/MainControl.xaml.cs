@@ -542,7 +542,7 @@ namespace TextbookGUI.Views
             while (current != null)
             {
                 if (current is T match)
-                    return (T)(object)match;
+                    return match;
                 current = VisualTreeHelper.GetParent(current);
             }
             return null;
