@@ -36,15 +36,13 @@ namespace TextbookGUI.InputAssigment
 
         public override bool UpdateValue(object newValue)
         {
-            bool result;
             // Only boolean values are taken; any other value returns false and raises no event.
             if (newValue is bool boolValue)
             {
-                result = boolValue;
-                _currentValue = result;
+                _currentValue = boolValue;
                 // The event is raised on every accepted value, even when it matches the previous
                 // one.
-                ValueChanged?.Invoke(this, result);
+                ValueChanged?.Invoke(this, boolValue);
                 return true;
             }
 

@@ -118,8 +118,7 @@ namespace TextbookGUI.ProjectExplorer
                 // false.
                 if (ParentBranch is PEBranchTemplate)
                 {
-                    var deletedTextbook = this;
-                    _mainViewModel.RemoveBookById(deletedTextbook.ID);
+                    _mainViewModel.RemoveBookById(ID);
                     return true;
 
                 }

@@ -2215,9 +2215,7 @@ namespace TextbookGUI.ViewModels
             if (parameter == null)
                 return;
 
-            // This local shadows the SelectedLine property; the property is not changed.
-            var SelectedLine = parameter;
-            ActiveLine = CommonTools.IndexOf(Lines, SelectedLine);
+            ActiveLine = CommonTools.IndexOf(Lines, parameter);
             BookRunning = true;
             AktualisiereRedDot();
         }
@@ -2525,9 +2523,8 @@ namespace TextbookGUI.ViewModels
             }
             var resource = new LumosResourceMetadata($"TextBook_{bookId}.json",
                 LumosProtobuf.Resource.EResourceContentType.Generic);
-            Stream stream = Stream.Null;
 
-            var data = new LumosResource(resource.Name, stream);
+            var data = new LumosResource(resource.Name, Stream.Null);
             ResourceManager.getInstance()
                 .SaveResource(LumosProtobuf.Resource.EResourceType.Textbook, data);
             Log.Info("Book removed: " + bookId);

@@ -439,8 +439,7 @@ namespace TextbookGUI.Views
             if (sender is not TextBox textBox) return;
             if (textBox.DataContext is not LineFormat sourceLine) return;
 
-            var vm = this.ViewModel;
-            var result = vm.HandleKey(sourceLine, e.Key, Keyboard.Modifiers,
+            var result = ViewModel.HandleKey(sourceLine, e.Key, Keyboard.Modifiers,
                               textBox.CaretIndex, textBox.Text);
             // Keys the view model does not handle fall through to the TextBox as normal typing.
             if (!result.Handled) return;
