@@ -555,11 +555,11 @@ namespace TextbookGUI
 			Log.Info("saved Textbook Settings");
 		}
 
-		private void saveTextbook(string _id)
+		private void saveTextbook(string id)
 		{
 			// Each book is stored in its own resource named "TextBook_" + ID + ".json". For
 			// example, ID 5 gives TextBook_5.json, the same name loadTextbookFromID reads.
-			LumosResourceMetadata md = new LumosResourceMetadata("TextBook_" + _id + ".json", EResourceContentType.PlainText);
+			LumosResourceMetadata md = new LumosResourceMetadata("TextBook_" + id + ".json", EResourceContentType.PlainText);
 
 			// Textinhalt als Stream gewinnen
 			using (var stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(ViewModel.ExportFormattedJson())))
@@ -568,7 +568,7 @@ namespace TextbookGUI
 				ResourceManager.getInstance().SaveResource(EResourceType.RtUnspecified, resource);
 			}
 
-            Log.Info("Saved Textbook" + _id);
+            Log.Info("Saved Textbook" + id);
 		}
 
 		// builds the settings tree from the textbook
@@ -845,15 +845,15 @@ namespace TextbookGUI
                 if (presets != null)
                 {
 
-                    foreach (ManagedTreeItem prest in presets.Children)
+                    foreach (ManagedTreeItem presetitem in presets.Children)
                     {
-                        string name = prest.Name;
-                        string alignment = prest.getValue<string>("Alligment");
-                        double fsize = prest.getValue<double>("Fontsize");
-                        bool isbold = prest.getValue<bool>("Bold");
-                        byte presetindex = prest.getValue<byte>("Index");
-                        bool isnameEditable = prest.getValue<bool>("IsNameEdit");
-                        string fontfamilystr = prest.getValue<string>("FontFamily");
+                        string name = presetitem.Name;
+                        string alignment = presetitem.getValue<string>("Alligment");
+                        double fsize = presetitem.getValue<double>("Fontsize");
+                        bool isbold = presetitem.getValue<bool>("Bold");
+                        byte presetindex = presetitem.getValue<byte>("Index");
+                        bool isnameEditable = presetitem.getValue<bool>("IsNameEdit");
+                        string fontfamilystr = presetitem.getValue<string>("FontFamily");
 
     
                         System.Windows.Media.Color fore = System.Windows.Media.Colors.Black;
@@ -867,13 +867,13 @@ namespace TextbookGUI
                         bool isitalic = false;
                         // Italic, the colours and the style ID are optional keys. Missing ones
                         // default to false, black and an empty string.
-                        if (prest.hasValue<bool>("Italic"))   isitalic = prest.getValue<bool>("Italic");
+                        if (presetitem.hasValue<bool>("Italic"))   isitalic = presetitem.getValue<bool>("Italic");
 
-                        var p_styleid = prest.getValue<string>("ParagraphStyleID");
+                        var p_styleid = presetitem.getValue<string>("ParagraphStyleID");
                         if (p_styleid is null) p_styleid = "";
 
-                        if (prest.hasValue<string>("ForegroundColor"))   fore = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(prest.getValue<string>("ForegroundColor"));
-                        if (prest.hasValue<string>("BackgroundColor"))   back = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(prest.getValue<string>("BackgroundColor"));
+                        if (presetitem.hasValue<string>("ForegroundColor"))   fore = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(presetitem.getValue<string>("ForegroundColor"));
+                        if (presetitem.hasValue<string>("BackgroundColor"))   back = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(presetitem.getValue<string>("BackgroundColor"));
 
 
                     // FunctionKey is taken from the position in the list, not from the stored
@@ -1066,8 +1066,8 @@ namespace TextbookGUI
         {
             if (e.PropertyName == nameof(MainViewModel.loadedTextbookID))
             {
-				var test = ViewModel.loadedTextbookID;
-				System.Diagnostics.Debug.WriteLine(test);
+				var bookId = ViewModel.loadedTextbookID;
+				System.Diagnostics.Debug.WriteLine(bookId);
 
                 // The property is read and written to debug output before these guards, but
                 // loading only happens when settings are not being applied and the plugin is
@@ -1075,11 +1075,11 @@ namespace TextbookGUI
                 if (_isloadingsettings) return;
                 if (!pluginrunning) return;
 
-                Log.Info($"loadedTextbookID changed to {test}");
+                Log.Info($"loadedTextbookID changed to {bookId}");
                 // An empty or null ID, as set when a project closes, loads nothing.
-                if (!String.IsNullOrEmpty(test))
+                if (!String.IsNullOrEmpty(bookId))
 				{
-					loadTextbookFromID(test, false);
+					loadTextbookFromID(bookId, false);
 				    ViewModel.activateTextbook();
 			    }
 				

@@ -1663,12 +1663,12 @@ namespace TextbookGUI.ViewModels
                     var paragraphStyleId = para.ParagraphProperties?.ParagraphStyleId?.Val?.Value;
                     if (paragraphStyleId != null)
                     {
-                        var style1 = styles.Styles.Elements<DocumentFormat.OpenXml.Wordprocessing.Style>()
+                        var wordStyle = styles.Styles.Elements<DocumentFormat.OpenXml.Wordprocessing.Style>()
                             .FirstOrDefault(s => s.StyleId == paragraphStyleId);
 
-                        var styleName = style1?.StyleName?.Val?.Value;
-                        var styleRunProps = style1?.StyleRunProperties;
-                        var paragraphProps = style1?.StyleParagraphProperties;
+                        var styleName = wordStyle?.StyleName?.Val?.Value;
+                        var styleRunProps = wordStyle?.StyleRunProperties;
+                        var paragraphProps = wordStyle?.StyleParagraphProperties;
 
                         // The style's display name, not its ID, is passed on, so presets are
                         // mapped by name.
@@ -2578,16 +2578,16 @@ namespace TextbookGUI.ViewModels
             if (_selectedCuelist != null)
             {
                 
-                ISceneListFacade getcuelist = await CuelistManager.getInstance().GetSceneListByID(_selectedCuelist.CueListID);
-                List<ISceneFacade> cues = getcuelist.Scenes.ToList();
+                ISceneListFacade cuelist = await CuelistManager.getInstance().GetSceneListByID(_selectedCuelist.CueListID);
+                List<ISceneFacade> cues = cuelist.Scenes.ToList();
                 Cues.Clear();
 
-                foreach (var list in cues)
+                foreach (var scene in cues)
                 {
                     Cues.Add(new CuesFormat
                     {
-                        Name = list.Name,
-                        CueID = list.ID,
+                        Name = scene.Name,
+                        CueID = scene.ID,
                         CueListID = _selectedCuelist.CueListID,
                         CueOption = Models.Lineoption.Go_GoTo,
                         Number = 0,
@@ -2663,9 +2663,9 @@ namespace TextbookGUI.ViewModels
             list.SceneReplaced -= Scenelist_SceneReplaced;
 
             List<ISceneFacade> cues = list.Scenes.ToList();
-            foreach (var cuelist in cues)
+            foreach (var scene in cues)
             {
-                ISceneFacade? cue = await CuelistManager.getInstance().GetSceneByID(list.ID, cuelist.ID);
+                ISceneFacade? cue = await CuelistManager.getInstance().GetSceneByID(list.ID, scene.ID);
                 cue.NameChanged -= Scenelist_SceneNameChanged;
                 cue.IndexChanged -= Scenelist_IndexChanged;
                 cue.NameChanged += Scenelist_SceneNameChanged;
@@ -2744,9 +2744,9 @@ namespace TextbookGUI.ViewModels
             list.NameChanged -= Scenelist_NameChanged;
             list.SceneReplaced -= Scenelist_SceneReplaced;
             List<ISceneFacade> cues = list.Scenes.ToList();
-            foreach (var cuelist in cues)
+            foreach (var scene in cues)
             {
-                ISceneFacade? cue = await CuelistManager.getInstance().GetSceneByID(list.ID, cuelist.ID);
+                ISceneFacade? cue = await CuelistManager.getInstance().GetSceneByID(list.ID, scene.ID);
                 cue.NameChanged -= Scenelist_SceneNameChanged;
                 cue.IndexChanged -= Scenelist_IndexChanged;
             }
