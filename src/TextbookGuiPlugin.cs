@@ -245,9 +245,6 @@ namespace TextbookGUI
             _presetButtons = new OutputAssignmentNodeButton[8];
             _presetHandlers = new EventHandler<bool>[8];
 
-            _presetButtons = new OutputAssignmentNodeButton[8];
-            _presetHandlers = new EventHandler<bool>[8];
-
             for (int i = 0; i < 8; i++)
             {
                 // The loop variable is copied per iteration, so each handler keeps its own preset
